@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Security.Cryptography;
 using BepInEx;
-using BepInEx.Configuration;
 using HarmonyLib;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
