@@ -13,7 +13,7 @@ public static class RepairCatalog
   public static bool TryGetNativeBuild( string fileName, string hash, out string description )
   {
     description = null!;
-    if ( !String.Equals( fileName, "TerrainTools.dll", StringComparison.OrdinalIgnoreCase ) )
+    if ( !String.Equals( fileName, BuildTarget.TargetFile, StringComparison.OrdinalIgnoreCase ) )
       return false;
     if ( String.Equals( fileName, "QuickTeleport.dll", StringComparison.OrdinalIgnoreCase ) && String.Equals( hash, "C975F95FA5DD8634C9D8301070DC098339688A8943ACCD96EB916D65DC1ABEB9", StringComparison.OrdinalIgnoreCase ) )
       description = "QuickTeleport 2.0.4";
@@ -26,7 +26,7 @@ public static class RepairCatalog
   public static bool TryGet( string fileName, string hash, out Action<AssemblyDefinition, AssemblyDefinition> repair )
   {
     repair = null!;
-    if ( !fileName.Equals( "TerrainTools.dll", StringComparison.OrdinalIgnoreCase ) )
+    if ( !fileName.Equals( BuildTarget.TargetFile, StringComparison.OrdinalIgnoreCase ) )
       return false;
     if ( fileName.Equals( "CreatureLevelControl.dll", StringComparison.OrdinalIgnoreCase ) && hash.Equals( "601739B998F956BC49A871A4B0C7761E1F6389E5F8604D3234868F9E92D2761E", StringComparison.OrdinalIgnoreCase ) )
       repair = ( a, g ) => new Repairs( a, g ).Creature();
