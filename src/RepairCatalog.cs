@@ -59,7 +59,7 @@ public static class RepairCatalog
     // Each instruction around the branch is checked so that the flip touches only this exact
     // layout: the jump lands on the failure message, and the fall-through stores argument 1 into
     // m_description.
-    if ( branch == null || branch.OpCode != OpCodes.Brtrue_S || !( branch.Operand is Instruction target2 ) || target2.OpCode != OpCodes.Ldstr || !Equals( target2.Operand, "Could not set description for: " ) || branch.Next.OpCode != OpCodes.Ldloc_0 || branch.Next.Next.OpCode != OpCodes.Ldarg_1 || branch.Next.Next.Next.OpCode != OpCodes.Stfld || !( branch.Next.Next.Next.Operand is FieldReference f ) || f.FullName != "System.String Piece::m_description" )
+    if ( branch == null || branch.OpCode != OpCodes.Brtrue_S || !( branch.Operand is Instruction landing ) || landing.OpCode != OpCodes.Ldstr || !Equals( landing.Operand, "Could not set description for: " ) || branch.Next.OpCode != OpCodes.Ldloc_0 || branch.Next.Next.OpCode != OpCodes.Ldarg_1 || branch.Next.Next.Next.OpCode != OpCodes.Stfld || !( branch.Next.Next.Next.Operand is FieldReference f ) || f.FullName != "System.String Piece::m_description" )
       throw new InvalidOperationException( "Unexpected TerrainTools description branch layout." );
     // Inverting the branch makes a live piece fall through to the store into Piece.m_description,
     // while a destroyed or null one jumps to the failure message. As shipped, those two outcomes
